@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.RateLimiting;
 using Dalrevel.Api;
+using Dalrevel.Api.Services;
 
 internal class Program
 {
