@@ -20,6 +20,13 @@ public class ServiceTests
     }
 
     [Fact]
+    public async Task ThePageIsServedAtTheRootAndForDeepLinks()
+    {
+        await using var server = await DalrevelServer.StartAsync(signIn: false);
+        foreach (var path in new[] { "/", "/equipment/5" }) Assert.Contains("<title>Dalrevel</title>", await server.Http.GetStringAsync(path));
+    }
+
+    [Fact]
     public async Task FirstRunSetsUpTheFirstAdminOnce()
     {
         await using var server = await DalrevelServer.StartAsync(signIn: false);
