@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+
 namespace Dalrevel.Api;
 
 /// <summary>
@@ -8,7 +10,7 @@ public static class SeedData
     public static async Task Initialise(DalrevelDbContext db, bool seedDemoData)
     {
         await db.Database.EnsureCreatedAsync();
-        if (!seedDemoData || db.Assets.Any()) return;
+        if (!seedDemoData || await db.Assets.AnyAsync()) return;
         var today = DateOnly.FromDateTime(DateTime.Today);
         (string Name, string Schedule, FrequencyType Type, int DueInDays, string[] Checklist)[] demo =
         [
