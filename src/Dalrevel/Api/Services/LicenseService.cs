@@ -56,9 +56,9 @@ public class LicenseService
         try
         {
             response = await Http.PostAsJsonAsync($"{licenseServerUrl}/api/licenses/{action}", new { licenseKey = licenseKey.Trim(), installationId = state.InstallationId });
-            reply = await response.Content.ReadFromJsonAsync<ServerReply>();
+            reply = response.Content.Headers.ContentType?.MediaType?.EndsWith("json") == true ? await response.Content.ReadFromJsonAsync<ServerReply>() : null;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or NotSupportedException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {
             return new LicenseResult(false, "Could not reach the licence server. Check the connection and try again.", GetStatus());
         }
