@@ -81,7 +81,7 @@ public class Fault
     public Asset? Asset { get; set; }
     public string Title { get; set; } = "";
     public string Description { get; set; } = "";
-    public FaultSeverity Severity { get; set; } = FaultSeverity.Medium;
+    public FaultSeverity Severity { get; set; }
     public FaultStatus Status { get; set; }
     public DateTime ReportedAt { get; set; } = DateTime.UtcNow;
     public string ReportedBy { get; set; } = "";
