@@ -328,6 +328,7 @@ internal class Program
                 .Include(x => x.ChecklistItems)
                 .FirstOrDefaultAsync(x => x.Id == id);
             if (schedule is null) return Results.NotFound();
+            if (input.AssetId != schedule.AssetId && !await db.Assets.AnyAsync(x => x.Id == input.AssetId && x.IsActive)) return Results.BadRequest(new { message = "Choose active equipment for this schedule." });
             var checklistItems = input.ChecklistItems
                 .Where(x => !string.IsNullOrWhiteSpace(x.Text))
                 .Select((x, index) => new MaintenanceChecklistItem
