@@ -420,7 +420,7 @@ internal class Program
         // Resolving keeps a client-sent ResolvedAt, otherwise stamps the current time, and records
         // the caller as AssignedTo. Any other status clears ResolvedAt. Reporter fields always
         // keep their stored values.
-        app.MapPut("/api/faults/{id:int}", async (int id, HttpContext http, Fault input, DalrevelDbContext db) => { var fault = await db.Faults.FindAsync(id); if (fault is null) return Results.NotFound(); input.Id = id; input.ReportedAt = fault.ReportedAt; input.ReportedBy = fault.ReportedBy; if (input.Status == FaultStatus.Resolved) { input.ResolvedAt ??= DateTime.UtcNow; input.AssignedTo = CurrentUser(http).Name; } else input.ResolvedAt = null; db.Entry(fault).CurrentValues.SetValues(input); await db.SaveChangesAsync(); return Results.Ok(fault); });
+        app.MapPut("/api/faults/{id:int}", async (int id, HttpContext http, Fault input, DalrevelDbContext db) => { var fault = await db.Faults.FindAsync(id); if (fault is null) return Results.NotFound(); if (string.IsNullOrWhiteSpace(input.Title) || (input.AssetId != fault.AssetId && !await db.Assets.AnyAsync(x => x.Id == input.AssetId && x.IsActive))) return Results.BadRequest(new { message = "Enter a fault title and choose active equipment." }); input.Id = id; input.ReportedAt = fault.ReportedAt; input.ReportedBy = fault.ReportedBy; if (input.Status == FaultStatus.Resolved) { input.ResolvedAt ??= DateTime.UtcNow; input.AssignedTo = CurrentUser(http).Name; } else input.ResolvedAt = null; db.Entry(fault).CurrentValues.SetValues(input); await db.SaveChangesAsync(); return Results.Ok(fault); });
 
         async Task<List<object>> BuildTimeline(DalrevelDbContext db, int? assetId)
         {
