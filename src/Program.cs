@@ -63,7 +63,7 @@ internal class Program
         using (var scope = app.Services.CreateScope())
         {
             var seedDemoData = builder.Configuration.GetValue("Dalrevel:SeedDemoData", false);
-            await Dalrevel.Api.SeedData.Initialise(scope.ServiceProvider.GetRequiredService<Dalrevel.Api.DalrevelDbContext>(), seedDemoData);
+            await SeedData.Initialise(scope.ServiceProvider.GetRequiredService<DalrevelDbContext>(), seedDemoData);
         }
 
         // This is valid only on routes behind the auth middleware. On the public paths no user is
